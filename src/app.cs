@@ -747,7 +747,7 @@ namespace IXVEVO
                     }
 
                     Log.Verbose("Package version out-of-date");
-                    InstallLogWriter.Log.WriteLine("Package version up-out-of-date-date");
+                    InstallLogWriter.Log.WriteLine("Package version out-of-date");
                 }
 
                 // check if update is allowed
@@ -982,7 +982,7 @@ namespace IXVEVO
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("Exception while closing Application : ", ex.ToString());
+                    Log.Error("Exception while closing Application : {0}", ex.ToString());
                 }
             }
         }

@@ -1523,7 +1523,7 @@ namespace IXVEVO.FirmwareInstaller
             // A read-back that differs is only logged, and the method still returns true.
             if (value != chassisType)
             {
-                InstallLogWriter.Log.Error(String.Format("Set Chassis type fail...", value));
+                InstallLogWriter.Log.Error(String.Format("Set Chassis type fail... value:{0}", value));
             }
             // false is returned only when the device rejects the set or the get.
             return true;
