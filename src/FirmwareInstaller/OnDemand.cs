@@ -22,6 +22,8 @@ namespace IXVEVO.FirmwareInstaller
         private const string PnpSource = "Microsoft-Windows-Kernel-PnP";
         private const int DeviceConfiguredEvent = 400;
 
+        // Event queries cannot match part of a device id, so the task fires on every configured
+        // device and the -trigger run itself looks for this VID and PID.
         public static bool Setup(string packageName, string vid, string pid)
         {
             string taskName = string.Format("{0} VID_{1} PID_{2}", packageName, vid, pid);

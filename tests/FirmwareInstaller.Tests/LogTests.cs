@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using IXVEVO.FirmwareInstaller;
 using IXVEVO.Mobile.Shared;
@@ -39,6 +40,41 @@ namespace FirmwareInstaller.Tests
             CheckVersionLogWriter.Log.WriteLine("Package Version:1.1.0.0");
             Assert.Equal(new[] { "Package Version:1.1.0.0" }, File.ReadAllLines(path));
             File.Delete(path);
+        }
+
+        private class ListListener : LogListener
+        {
+            public readonly List<string> Lines = new List<string>();
+
+            public ListListener(Level level)
+            {
+                Level = level;
+            }
+
+            public override void Write(string line)
+            {
+                Lines.Add(line);
+            }
+        }
+
+        [Fact]
+        public void EachListenerWritesOnlyMessagesAtOrAboveItsLevel()
+        {
+            hpLog log = new hpLog();
+            ListListener information = new ListListener(Level.Information);
+            ListListener traceIn = new ListListener(Level.TraceIn);
+            log.Listeners.Add(information);
+            log.Listeners.Add(traceIn);
+
+            log.TraceIn();
+            log.Verbose("{ raw output }");
+            log.Error("Exception: {0}", "disk full");
+
+            Assert.Single(information.Lines);
+            Assert.EndsWith("[Error] Exception: disk full", information.Lines[0]);
+            Assert.Equal(3, traceIn.Lines.Count);
+            Assert.EndsWith("Enter EachListenerWritesOnlyMessagesAtOrAboveItsLevel", traceIn.Lines[0]);
+            Assert.EndsWith("{ raw output }", traceIn.Lines[1]);
         }
 
         [Fact]
