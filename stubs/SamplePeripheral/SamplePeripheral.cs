@@ -39,10 +39,11 @@ namespace SamplePeripheral
             return Read(Path.Combine(Folder, "SamplePeripheral.firmware"));
         }
 
+        // A value of the state; null when it is not set or the device is not connected.
         public static string Get(string name)
         {
             string value;
-            return Read(StatePath).TryGetValue(name, out value) ? value : null;
+            return Connected && Read(StatePath).TryGetValue(name, out value) ? value : null;
         }
 
         // Sets a value (null removes it); false when the device is not connected.
@@ -89,7 +90,7 @@ namespace SamplePeripheral
 
         public string PNPDeviceID
         {
-            get { return DeviceState.Connected ? DeviceState.Get("InstanceId") : string.Empty; }
+            get { return DeviceState.Get("InstanceId") ?? string.Empty; }
         }
 
         public FirmwareInfo ReadPackagedFirmwareInfo()
@@ -136,17 +137,17 @@ namespace SamplePeripheral
 
         public string uid
         {
-            get { return DeviceState.Connected ? DeviceState.Get("InstanceId") : string.Empty; }
+            get { return DeviceState.Get("InstanceId") ?? string.Empty; }
         }
 
         public bool CheckUpdateCapacity(ref Version version)
         {
-            return DeviceState.Connected && Version.TryParse(DeviceState.Get("UpdateCapacity"), out version);
+            return Version.TryParse(DeviceState.Get("UpdateCapacity"), out version);
         }
 
         public bool GetPackageVersion(ref Version version)
         {
-            return DeviceState.Connected && Version.TryParse(DeviceState.Get("PackageVersion"), out version);
+            return Version.TryParse(DeviceState.Get("PackageVersion"), out version);
         }
 
         public bool SetPackageVersion(Version version)
@@ -178,7 +179,7 @@ namespace SamplePeripheral
 
         public bool GetChassisType(ref int chassisType)
         {
-            return DeviceState.Connected && int.TryParse(DeviceState.Get("ChassisType"), out chassisType);
+            return int.TryParse(DeviceState.Get("ChassisType"), out chassisType);
         }
     }
 }
