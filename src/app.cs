@@ -963,9 +963,8 @@ namespace IXVEVO
                 }
             }
 
-            // Environment.Exit(0) ends the process without waiting for the worker thread. The exit
-            // code set on e is the one reported, because Exit is being called from inside the Exit
-            // event.
+            // Environment.Exit ends the process without waiting for the worker thread, and reports
+            // the return code set on e.
             e.ApplicationExitCode = (int)this.ReturnCode;
             if (this.ReturnCode != ExitCode.ERROR_ALREADY_RUNING && this.ReturnCode != ExitCode.ERROR_INVALID_PARAM)
             {
@@ -978,7 +977,7 @@ namespace IXVEVO
                     }
                     AppRunningMutex.Dispose();
                     Current.Shutdown();
-                    Environment.Exit(0);
+                    Environment.Exit(e.ApplicationExitCode);
                 }
                 catch (Exception ex)
                 {

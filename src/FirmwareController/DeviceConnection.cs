@@ -9,12 +9,12 @@ namespace FirmwareController
     /// </summary>
     public static class DeviceConnection
     {
-        private const string UsbDeviceQuery = "SELECT DeviceID FROM Win32_PnPEntity WHERE DeviceID LIKE 'USB%'";
-        private const string NetworkAdapterQuery = "SELECT PNPDeviceID, MACAddress FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL";
+        private const string USB_DEVICE_QUERY = "SELECT DeviceID FROM Win32_PnPEntity WHERE DeviceID LIKE 'USB%'";
+        private const string NETWORK_ADAPTER_QUERY = "SELECT PNPDeviceID, MACAddress FROM Win32_NetworkAdapter WHERE MACAddress IS NOT NULL";
 
         public static bool IsUSBDeviceConnected(string vid, string pid, int seconds)
         {
-            return Poll(() => FindProperty(UsbDeviceQuery, "DeviceID", "DeviceID", vid, pid) != null, seconds);
+            return Poll(() => FindProperty(USB_DEVICE_QUERY, "DeviceID", "DeviceID", vid, pid) != null, seconds);
         }
 
         public static bool IsUSBDeviceConnected(string wmiQuery, int seconds)
@@ -24,13 +24,13 @@ namespace FirmwareController
 
         public static string ReadSerialNumber(string vid, string pid)
         {
-            string deviceId = FindProperty(UsbDeviceQuery, "DeviceID", "DeviceID", vid, pid);
+            string deviceId = FindProperty(USB_DEVICE_QUERY, "DeviceID", "DeviceID", vid, pid);
             return deviceId == null ? string.Empty : deviceId.Substring(deviceId.LastIndexOf('\\') + 1);
         }
 
         public static string ReadMACAddress(string vid, string pid)
         {
-            return FindProperty(NetworkAdapterQuery, "PNPDeviceID", "MACAddress", vid, pid) ?? string.Empty;
+            return FindProperty(NETWORK_ADAPTER_QUERY, "PNPDeviceID", "MACAddress", vid, pid) ?? string.Empty;
         }
 
         // Checks about once a second until found or the time runs out.

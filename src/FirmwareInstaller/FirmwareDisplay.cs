@@ -1,6 +1,7 @@
 namespace IXVEVO.FirmwareInstaller
 {
     using System;
+    using System.ComponentModel;
 
     using FirmwareController;
 
@@ -8,11 +9,15 @@ namespace IXVEVO.FirmwareInstaller
 
     /// <summary>
     /// One row of the firmware table: a firmware plug-in with what was last read, installed or
-    /// staged through it. A null plug-in gives an empty row that cannot be installed.
+    /// staged through it. A null plug-in gives an empty row that cannot be installed. The values
+    /// the table shows raise their change, so the window follows each read, install and stage.
     /// </summary>
-    public class FirmwareDisplay
+    public class FirmwareDisplay : INotifyPropertyChanged
     {
         private readonly IFirmware firmware;
+        private string installedVersion = string.Empty;
+        private string packagedVersion = string.Empty;
+        private string status;
 
         public FirmwareDisplay(IFirmware firmware)
         {
@@ -27,11 +32,23 @@ namespace IXVEVO.FirmwareInstaller
             get { return firmware?.DisplayName ?? string.Empty; }
         }
 
-        public string InstalledVersion { get; private set; } = string.Empty;
+        public string InstalledVersion
+        {
+            get { return installedVersion; }
+            private set { installedVersion = value; NotifyPropertyChanged("InstalledVersion"); }
+        }
 
-        public string PackagedVersion { get; private set; } = string.Empty;
+        public string PackagedVersion
+        {
+            get { return packagedVersion; }
+            private set { packagedVersion = value; NotifyPropertyChanged("PackagedVersion"); }
+        }
 
-        public string Status { get; set; }
+        public string Status
+        {
+            get { return status; }
+            set { status = value; NotifyPropertyChanged("Status"); }
+        }
 
         public bool Optional
         {
@@ -131,6 +148,16 @@ namespace IXVEVO.FirmwareInstaller
             Status = success ? successStatus : Strings.Status_InstallFailed;
             InstallLogWriter.Log.WriteLine(string.Format("{0}: result {1}, version {2}", Name, result.Result, result.Version));
             return success;
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void NotifyPropertyChanged(String info)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs(info));
+            }
         }
     }
 }

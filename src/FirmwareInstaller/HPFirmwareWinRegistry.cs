@@ -83,9 +83,10 @@ namespace IXVEVO.FirmwareInstaller
             set { SetValue("FlashDisableOnFail", value ? 1 : 0, RegistryValueKind.DWord); }
         }
 
+        // Absent reads -1, which the view model's clamp takes as its default limit.
         public int FlashAttemptMax
         {
-            get { return GetInt("FlashAttemptMax"); }
+            get { return GetInt("FlashAttemptMax", -1); }
             set { SetValue("FlashAttemptMax", value, RegistryValueKind.DWord); }
         }
 
@@ -148,9 +149,9 @@ namespace IXVEVO.FirmwareInstaller
             return key?.GetValue(name) as string;
         }
 
-        private int GetInt(string name)
+        private int GetInt(string name, int absent = 0)
         {
-            return Convert.ToInt32(key?.GetValue(name, 0) ?? 0);
+            return Convert.ToInt32(key?.GetValue(name, absent) ?? absent);
         }
 
         // An absent or unreadable date is DateTime.MinValue.

@@ -12,22 +12,22 @@ namespace IXVEVO.FirmwareInstaller
     /// </summary>
     public static class OnDemand
     {
-        private const string FolderName = "IXVEVO Firmware Installer";
+        private const string FOLDER_NAME = "IXVEVO Firmware Installer";
 
         // Well-known SID of the INTERACTIVE group (users logged on interactively).
-        private const string InteractiveGroup = "S-1-5-4";
+        private const string INTERACTIVE_GROUP = "S-1-5-4";
 
         // Event 400 of this log: a device was configured.
-        private const string PnpLog = "Microsoft-Windows-Kernel-PnP/Configuration";
-        private const string PnpSource = "Microsoft-Windows-Kernel-PnP";
-        private const int DeviceConfiguredEvent = 400;
+        private const string PNP_LOG = "Microsoft-Windows-Kernel-PnP/Configuration";
+        private const string PNP_SOURCE = "Microsoft-Windows-Kernel-PnP";
+        private const int DEVICE_CONFIGURED_EVENT = 400;
 
         // Event queries cannot match part of a device id, so the task fires on every configured
         // device and the -trigger run itself looks for this VID and PID.
         public static bool Setup(string packageName, string vid, string pid)
         {
             string taskName = string.Format("{0} VID_{1} PID_{2}", packageName, vid, pid);
-            return Register(taskName, "-trigger", new EventTrigger(PnpLog, PnpSource, DeviceConfiguredEvent), true);
+            return Register(taskName, "-trigger", new EventTrigger(PNP_LOG, PNP_SOURCE, DEVICE_CONFIGURED_EVENT), true);
         }
 
         public static bool Remove(string packageName)
@@ -68,12 +68,12 @@ namespace IXVEVO.FirmwareInstaller
                     task.Settings.DisallowStartIfOnBatteries = false;
                     task.Settings.StopIfGoingOnBatteries = false;
 
-                    TaskFolder folder = service.RootFolder.CreateFolder(FolderName, null, false);
+                    TaskFolder folder = service.RootFolder.CreateFolder(FOLDER_NAME, null, false);
                     folder.RegisterTaskDefinition(
                         taskName,
                         task,
                         TaskCreation.CreateOrUpdate,
-                        runAsSystem ? "SYSTEM" : InteractiveGroup,
+                        runAsSystem ? "SYSTEM" : INTERACTIVE_GROUP,
                         null,
                         runAsSystem ? TaskLogonType.ServiceAccount : TaskLogonType.Group);
                 }
@@ -94,7 +94,7 @@ namespace IXVEVO.FirmwareInstaller
             {
                 using (TaskService service = new TaskService())
                 {
-                    TaskFolder folder = service.GetFolder("\\" + FolderName);
+                    TaskFolder folder = service.GetFolder("\\" + FOLDER_NAME);
                     if (folder != null)
                     {
                         foreach (string name in folder.Tasks.Select(t => t.Name).Where(match).ToList())

@@ -10,11 +10,11 @@ namespace IXVEVO.FirmwareInstaller
     /// </summary>
     public static class ProcessLauncher
     {
-        private const int TokenLinkedToken = 19;
-        private const int SecurityImpersonation = 2;
-        private const int TokenPrimary = 1;
-        private const uint MaximumAllowed = 0x02000000;
-        private const uint CreateUnicodeEnvironment = 0x00000400;
+        private const int TOKEN_LINKED_TOKEN = 19;
+        private const int SECURITY_IMPERSONATION = 2;
+        private const int TOKEN_PRIMARY = 1;
+        private const uint MAXIMUM_ALLOWED = 0x02000000;
+        private const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;
 
         public static bool IsRunningAsSystem()
         {
@@ -36,13 +36,13 @@ namespace IXVEVO.FirmwareInstaller
 
                 // The linked token is the elevated half of a split (UAC) token; not every user has one.
                 int length;
-                if (!GetTokenInformation(userToken, TokenLinkedToken, out linkedToken, IntPtr.Size, out length))
+                if (!GetTokenInformation(userToken, TOKEN_LINKED_TOKEN, out linkedToken, IntPtr.Size, out length))
                 {
                     linkedToken = IntPtr.Zero;
                 }
 
                 IntPtr sourceToken = linkedToken != IntPtr.Zero ? linkedToken : userToken;
-                if (!DuplicateTokenEx(sourceToken, MaximumAllowed, IntPtr.Zero, SecurityImpersonation, TokenPrimary, out primaryToken)
+                if (!DuplicateTokenEx(sourceToken, MAXIMUM_ALLOWED, IntPtr.Zero, SECURITY_IMPERSONATION, TOKEN_PRIMARY, out primaryToken)
                     || !CreateEnvironmentBlock(out environment, primaryToken, false))
                 {
                     return false;
@@ -53,7 +53,7 @@ namespace IXVEVO.FirmwareInstaller
                 startupInfo.lpDesktop = "winsta0\\default";
                 PROCESS_INFORMATION processInfo;
                 if (!CreateProcessAsUser(primaryToken, null, new StringBuilder(commandLine), IntPtr.Zero, IntPtr.Zero, false,
-                    CreateUnicodeEnvironment, environment, null, ref startupInfo, out processInfo))
+                    CREATE_UNICODE_ENVIRONMENT, environment, null, ref startupInfo, out processInfo))
                 {
                     return false;
                 }

@@ -61,7 +61,7 @@ namespace SamplePeripheral
                 state[name] = value;
             }
 
-            File.WriteAllLines(StatePath, state.Select(p => p.Key + "=" + p.Value));
+            File.WriteAllLines(StatePath, File.ReadAllLines(StatePath).Where(l => !l.Contains("=")).Concat(state.Select(p => p.Key + "=" + p.Value)));
             return true;
         }
     }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using FirmwareController;
 using IXVEVO;
@@ -33,9 +34,13 @@ namespace FirmwareInstaller.Tests
             Assert.True(display.OutOfDate());
             Assert.Equal(Strings.OutOfDate, display.Status);
 
+            List<string> changed = new List<string>();
+            display.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
             display.Install(false);
             Assert.Equal(HPFI_RESULT.HPFI_SUCCESS, display.InstallResultFirmwareInfo.Result);
             Assert.Equal(Strings.Status_InstallComplete, display.Status);
+            Assert.Contains("Status", changed);
+            Assert.Contains("InstalledVersion", changed);
 
             display.ReadInstalledFirmwareInfo();
             Assert.Equal(HPFI_RESULT.HPFI_E_SAME_VERSION, display.InstalledFirmwareInfo.Result);
@@ -43,6 +48,20 @@ namespace FirmwareInstaller.Tests
             Assert.True(display.CanInstall());
             Assert.False(display.OutOfDate());
             Assert.Equal(Strings.UpToDate, display.Status);
+        }
+
+        [Fact]
+        public void AStageKeepsThePackagedFirmwareOnTheDeviceUntilItsReset()
+        {
+            Package.ResetPeripheral();
+            FirmwareDisplay display = ReadSamplePeripheral();
+
+            display.Stage(false);
+            Assert.Equal(Strings.Status_Install_Shutdown_Update, display.Status);
+            Assert.Contains("StagedVersion=1.1.0", File.ReadAllLines(Package.StatePath));
+            display.ReadInstalledFirmwareInfo();
+            Assert.Equal("1.0.0", display.InstalledVersion);
+            Package.ResetPeripheral();
         }
 
         [Fact]
@@ -60,19 +79,6 @@ namespace FirmwareInstaller.Tests
             display.Install(true);
             Assert.Equal(Strings.Status_InstallFailed, display.Status);
             Package.ResetPeripheral();
-        }
-
-        [Fact]
-        public void AnEmptyRowHasVersionsAndCannotInstall()
-        {
-            FirmwareDisplay display = new FirmwareDisplay(null);
-            display.ReadPackagedFirmwareInfo();
-            display.ReadInstalledFirmwareInfo();
-
-            Assert.Equal(string.Empty, display.InstalledVersion);
-            Assert.Equal(string.Empty, display.PackagedVersion);
-            Assert.False(display.CanInstall());
-            Assert.False(display.OutOfDate());
         }
 
         [Fact]

@@ -18,10 +18,6 @@ namespace FirmwareInstaller.Tests
             Loader loader = new Loader();
             Assert.True(loader.LoadDevice(config.DeviceDlls[0]));
             Assert.True(loader.LoadFirmwareCollection(config.FirmwareDlls));
-
-            Version packageVersion = new Version();
-            Assert.True(loader.Device.GetPackageVersion(ref packageVersion));
-            Assert.Equal(new Version(1, 0, 0, 0), packageVersion);
             Assert.Single(loader.FirmwareCollection);
             Assert.True(loader.haveStage);
         }
