@@ -56,7 +56,6 @@ namespace IXVEVO
             await Task.Run(() => vm.Install(userNotify));
 
             ProgressBarStatus.Visibility = Visibility.Hidden;
-            Table.Items.Refresh();
 
             if (vm.RemainUserToShutDownUpdate)
             {

@@ -17,12 +17,11 @@ namespace IXVEVO.FirmwareInstaller
         private readonly IFirmware firmware;
         private string installedVersion = string.Empty;
         private string packagedVersion = string.Empty;
-        private string status;
+        private string status = string.Empty;
 
         public FirmwareDisplay(IFirmware firmware)
         {
             this.firmware = firmware;
-            Status = string.Empty;
         }
 
         public string Name { get; private set; } = string.Empty;
