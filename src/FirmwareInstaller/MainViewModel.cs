@@ -1302,9 +1302,10 @@ namespace IXVEVO.FirmwareInstaller
         //Refer to https://msdn.microsoft.com/en-us/windows/hardware/drivers/bringup/about-surf-and-surf-report
         public ChassisTypes GetCurrentChassisType()
 		{
-			ManagementClass mc = new ManagementClass("Win32_SystemEnclosure");
-
-			foreach (ManagementObject mo in mc.GetInstances())
+			using (ManagementClass mc = new ManagementClass("Win32_SystemEnclosure"))
+			using (ManagementObjectCollection instances = mc.GetInstances())
+			foreach (ManagementObject mo in instances)
+			using (mo)
 			{
 				foreach (UInt16 currentValue in (System.UInt16[])mo["ChassisTypes"])
 				{
@@ -1411,6 +1412,9 @@ namespace IXVEVO.FirmwareInstaller
         [DllImportAttribute("user32.dll", SetLastError = true, ExactSpelling = true)]
         internal static extern bool ExitWindowsEx(int flg, uint rea);
 
+        [DllImportAttribute("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(IntPtr handle);
+
         /* Shutdown update flow
         Step 1: Set startup image
         Step 2: Set 'UpdateFirmwareAutoShutdown' : 3,
@@ -1481,6 +1485,7 @@ namespace IXVEVO.FirmwareInstaller
                 Log.Error(String.Format("AdjustTokenPrivileges fail GetLastWin32Error :{0}", Marshal.GetLastWin32Error()));
                 Log.Error(String.Format("AdjustTokenPrivileges fail :{0}", b));
             }
+            CloseHandle(hToken);
 
             // Up to five shutdown attempts are made, one second apart, before the user is asked to
             // do it by hand.
@@ -1635,6 +1640,7 @@ namespace IXVEVO.FirmwareInstaller
             {
                 InstallLogWriter.Log.WriteLine(String.Format("Can not find Microsoft-Windows-Power-Troubleshooter event log , exception{0}", e));
             }
+            log.Dispose();
             return benterWakefromsleep;
         }
 
@@ -1673,6 +1679,7 @@ namespace IXVEVO.FirmwareInstaller
             {
                 InstallLogWriter.Log.WriteLine(String.Format("Cannot find Microsoft-Windows-Kernel-Power event log , exception{0}", e));
             }
+            log.Dispose();
             return benterWakefromsleep;
         }
 
