@@ -1412,9 +1412,6 @@ namespace IXVEVO.FirmwareInstaller
         [DllImportAttribute("user32.dll", SetLastError = true, ExactSpelling = true)]
         internal static extern bool ExitWindowsEx(int flg, uint rea);
 
-        [DllImportAttribute("kernel32.dll", SetLastError = true)]
-        internal static extern bool CloseHandle(IntPtr handle);
-
         /* Shutdown update flow
         Step 1: Set startup image
         Step 2: Set 'UpdateFirmwareAutoShutdown' : 3,
@@ -1485,7 +1482,7 @@ namespace IXVEVO.FirmwareInstaller
                 Log.Error(String.Format("AdjustTokenPrivileges fail GetLastWin32Error :{0}", Marshal.GetLastWin32Error()));
                 Log.Error(String.Format("AdjustTokenPrivileges fail :{0}", b));
             }
-            CloseHandle(hToken);
+            ProcessLauncher.CloseHandle(hToken);
 
             // Up to five shutdown attempts are made, one second apart, before the user is asked to
             // do it by hand.
